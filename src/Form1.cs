@@ -114,6 +114,7 @@ namespace appMelbelix
             logFolder = Path.Combine(baseFolder, "logs");
             configPath = Path.Combine(baseFolder, "config.json");
             logPath = Path.Combine(logFolder, "app.log");
+            Directory.CreateDirectory(logFolder);
 
             AppConfig cfg = LoadConfig();
 
@@ -133,8 +134,6 @@ namespace appMelbelix
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
             }
-
-            Directory.CreateDirectory(logFolder);
 
             panelLoading.Visible = true;
             panelLoading.BringToFront();
@@ -584,7 +583,7 @@ namespace appMelbelix
             {
                 using (var Ping = new System.Net.NetworkInformation.Ping())
                 {
-                    var result = Ping.Send("8.8.8.8", 1500);
+                    var result = Ping.Send(Environment.GetEnvironmentVariable("APPMELBELIX_PING_HOST") ?? "8.8.8.8", 1500);
                     return result.Status == System.Net.NetworkInformation.IPStatus.Success;
                 }
             }
@@ -870,11 +869,7 @@ namespace appMelbelix
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            startInfo.ArgumentList.Add(msixUrl);
-            startInfo.ArgumentList.Add(cfg.isLog.ToString());
-            startInfo.ArgumentList.Add(serverVerzio);
-            startInfo.ArgumentList.Add(appExePath);
-            startInfo.ArgumentList.Add(cfg.isDebug.ToString());
+            startInfo.Arguments = $"\"{msixUrl}\" \"{cfg.isLog}\" \"{serverVerzio}\" \"{appExePath}\" \"{cfg.isDebug}\"";
             Process.Start(startInfo);
         }
 

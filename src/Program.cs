@@ -1,0 +1,16 @@
+namespace appMelbelix
+{
+    internal static class Program
+    {
+        /// <summary>
+        ///  Az alkalmazás belépési pontja.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new Form1());
+        }
+    }
+}

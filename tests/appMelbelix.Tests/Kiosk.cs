@@ -1,0 +1,111 @@
+// Test helper: starts the program through its own entry point (Program.Main → Form1) on a UI
+// thread of its own, with its folder under a temporary XDG_DATA_HOME; the page's messages go
+// in on standard input and what the program writes to standard output is collected.
+using System.Collections.Concurrent;
+using System.Text;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace appMelbelix.Tests
+{
+    public sealed class Kiosk : IDisposable
+    {
+        public readonly string DataHome = Path.Combine(Path.GetTempPath(), "appMelbelix.Tests", Guid.NewGuid().ToString("N"));
+        public Form1 Form { get; private set; }
+
+        private readonly StringBuilder output = new StringBuilder();
+        private readonly PageInput page = new PageInput();
+        private readonly TextWriter savedOut = Console.Out;
+        private readonly TextReader savedIn = Console.In;
+        private Thread ui;
+
+        /// <summary>Folder of a plain (not MSIX) start, where config.json is looked for.</summary>
+        public string ExeFolder => Path.Combine(DataHome, "appMelbelix");
+
+        public Kiosk(string pingHost = "127.0.0.1")
+        {
+            Directory.CreateDirectory(DataHome);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+            Environment.SetEnvironmentVariable("APPMELBELIX_PING_HOST", pingHost);
+        }
+
+        public void WriteConfig(string folder, string json)
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "config.json"), json);
+        }
+
+        public void Start()
+        {
+            Console.SetOut(TextWriter.Synchronized(new StringWriter(output)));
+            Console.SetIn(page);
+            ui = new Thread(() => typeof(Form1).Assembly.EntryPoint.Invoke(null, null));
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            Until(() => (Form = Application.OpenForms.OfType<Form1>().FirstOrDefault()) != null, "the window");
+        }
+
+        public string Output { get { lock (output) return output.ToString(); } }
+        public string Log => File.Exists(Form1.logPath) ? File.ReadAllText(Form1.logPath) : "";
+
+        /// <summary>A message the page posts, in JSON.</summary>
+        public void Post(string json) => page.Lines.Add(json);
+
+        public string WaitForOutput(string text, int seconds = 15)
+        {
+            Until(() => Output.Contains(text), "output " + text, seconds);
+            return Output;
+        }
+
+        public string WaitForLog(string text, int seconds = 15)
+        {
+            Until(() => Log.Contains(text), "log " + text, seconds);
+            return Log;
+        }
+
+        /// <summary>Presses a button of the open message box, as a user would.</summary>
+        public void Press(string buttonText)
+        {
+            Button button = null;
+            Until(() => (button = Application.OpenForms.OfType<Form>().Where(f => !(f is Form1))
+                .SelectMany(f => f.Controls.OfType<Button>()).FirstOrDefault(b => b.Text == buttonText)) != null,
+                "message box button " + buttonText);
+            button.Invoke(new Action(button.PerformClick));
+        }
+
+        /// <summary>Waits for the program to end by itself.</summary>
+        public bool Exited(int seconds = 15) => ui.Join(seconds * 1000);
+
+        public static void Until(Func<bool> condition, string what, int seconds = 15)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end) throw new TimeoutException("waited in vain for " + what);
+                Thread.Sleep(50);
+            }
+        }
+
+        public void Dispose()
+        {
+            page.Lines.CompleteAdding();
+            if (ui != null && ui.IsAlive && Form != null && !Form.IsDisposed)
+            {
+                try { Form.BeginInvoke(new Action(Form.Close)); } catch (InvalidOperationException) { }
+                ui.Join(10000);
+            }
+            Console.SetOut(savedOut);
+            Console.SetIn(savedIn);
+            try { Directory.Delete(DataHome, true); } catch (IOException) { }
+        }
+
+        /// <summary>Standard input of the page's messages, one a line.</summary>
+        private sealed class PageInput : TextReader
+        {
+            public readonly BlockingCollection<string> Lines = new BlockingCollection<string>();
+
+            public override string ReadLine() => Lines.TryTake(out string line, Timeout.Infinite) ? line : null;
+        }
+    }
+}
