@@ -107,6 +107,7 @@ namespace appMelbelix
             Text = "App.example";
             WindowState = FormWindowState.Maximized;
             Load += Form1_Load;
+            FormClosing += Form1_FormClosing;
             ((System.ComponentModel.ISupportInitialize)webView21).EndInit();
             panelLoading.ResumeLayout(false);
             panelLoading.PerformLayout();

@@ -14,10 +14,25 @@ namespace appMelbelix.Tests
         public Form1 Form { get; private set; }
 
         private readonly StringBuilder output = new StringBuilder();
+        private TextWriter writer;
         private readonly PageInput page = new PageInput();
         private readonly TextWriter savedOut = Console.Out;
         private readonly TextReader savedIn = Console.In;
-        private Thread ui;
+        private readonly ManualResetEvent exited = new ManualResetEvent(false);
+
+        // One UI thread runs every start in turn: Mono's WinForms keeps its synchronization
+        // context on the first thread that ran a window, as a program has only one.
+        private static readonly BlockingCollection<Action> uiWork = new BlockingCollection<Action>();
+        private static readonly Thread ui = StartUiThread();
+
+        private static Thread StartUiThread()
+        {
+            var thread = new Thread(() => { foreach (Action work in uiWork.GetConsumingEnumerable()) work(); });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            return thread;
+        }
 
         /// <summary>Folder of a plain (not MSIX) start, where config.json is looked for.</summary>
         public string ExeFolder => Path.Combine(DataHome, "appMelbelix");
@@ -37,20 +52,31 @@ namespace appMelbelix.Tests
 
         public void Start()
         {
-            Console.SetOut(TextWriter.Synchronized(new StringWriter(output)));
+            Console.SetOut(writer = TextWriter.Synchronized(new StringWriter(output)));
             Console.SetIn(page);
-            ui = new Thread(() => typeof(Form1).Assembly.EntryPoint.Invoke(null, null));
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
+            uiWork.Add(() =>
+            {
+                try { typeof(Form1).Assembly.EntryPoint.Invoke(null, null); }
+                finally { exited.Set(); }
+            });
             Until(() => (Form = Application.OpenForms.OfType<Form1>().FirstOrDefault()) != null, "the window");
         }
 
-        public string Output { get { lock (output) return output.ToString(); } }
+        public string Output { get { lock (writer) return output.ToString(); } }
         public string Log => File.Exists(Form1.logPath) ? File.ReadAllText(Form1.logPath) : "";
 
         /// <summary>A message the page posts, in JSON.</summary>
         public void Post(string json) => page.Lines.Add(json);
+
+        /// <summary>Posts a message and gives the text that the program posts back.</summary>
+        public string Ask(string json)
+        {
+            int from = Output.Length;
+            Post(json);
+            Until(() => Output.IndexOf("post ", from) >= 0, "the answer to " + json);
+            string text = Output;
+            return text.Substring(text.IndexOf("post ", from) + "post ".Length).Trim();
+        }
 
         public string WaitForOutput(string text, int seconds = 15)
         {
@@ -75,7 +101,7 @@ namespace appMelbelix.Tests
         }
 
         /// <summary>Waits for the program to end by itself.</summary>
-        public bool Exited(int seconds = 15) => ui.Join(seconds * 1000);
+        public bool Exited(int seconds = 15) => exited.WaitOne(seconds * 1000);
 
         public static void Until(Func<bool> condition, string what, int seconds = 15)
         {
@@ -90,10 +116,10 @@ namespace appMelbelix.Tests
         public void Dispose()
         {
             page.Lines.CompleteAdding();
-            if (ui != null && ui.IsAlive && Form != null && !Form.IsDisposed)
+            if (Form != null && !exited.WaitOne(0))
             {
                 try { Form.BeginInvoke(new Action(Form.Close)); } catch (InvalidOperationException) { }
-                ui.Join(10000);
+                exited.WaitOne(10000);
             }
             Console.SetOut(savedOut);
             Console.SetIn(savedIn);
