@@ -68,14 +68,14 @@ namespace appMelbelix.Tests
         /// <summary>A message the page posts, in JSON.</summary>
         public void Post(string json) => page.Lines.Add(json);
 
-        /// <summary>Posts a message and gives the text that the program posts back.</summary>
+        /// <summary>Posts a message and gives the line that the program posts back.</summary>
         public string Ask(string json)
         {
             int from = Output.Length;
             Post(json);
             Until(() => Output.IndexOf("post ", from) >= 0, "the answer to " + json);
             string text = Output;
-            return text.Substring(text.IndexOf("post ", from) + "post ".Length).Trim();
+            return text.Substring(text.IndexOf("post ", from) + "post ".Length).Split('\n')[0].Trim();
         }
 
         public string WaitForOutput(string text, int seconds = 15)
