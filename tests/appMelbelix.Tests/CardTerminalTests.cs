@@ -10,18 +10,10 @@ namespace appMelbelix.Tests
         private static string Payment(string port, string data, string terminator) =>
             "\"{\\\"port\\\":\\\"" + port + "\\\",\\\"baud\\\":9600,\\\"data\\\":\\\"" + data + "\\\",\\\"terminator\\\":\\\"" + terminator + "\\\"}\"";
 
-        private static Kiosk StartPortal()
-        {
-            var kiosk = new Kiosk();
-            kiosk.Start();
-            kiosk.WaitForOutput("navigate ");
-            return kiosk;
-        }
-
         [Fact]
         public void Payment_goes_to_the_terminal_in_Windows_1250_with_its_terminator_and_the_reply_comes_back_in_hex()
         {
-            using var kiosk = StartPortal();
+            using var kiosk = Kiosk.StartPortal();
             const string data = "Fizetés ő 1500 Ft";
             byte[] sent = Encoding.GetEncoding(1250).GetBytes(data);
             string replyHex = BitConverter.ToString(sent) + "-0D";
@@ -40,7 +32,7 @@ namespace appMelbelix.Tests
         [Fact]
         public void A_port_that_fails_gives_the_error_in_hex()
         {
-            using var kiosk = StartPortal();
+            using var kiosk = Kiosk.StartPortal();
             string reply = kiosk.Ask(Payment("/dev/ttyUSB9", "1500", "CR"));
             byte[] text = reply.Split('-').Select(h => Convert.ToByte(h, 16)).ToArray();
             Assert.StartsWith("Hiba: ", Encoding.UTF8.GetString(text));
@@ -49,7 +41,7 @@ namespace appMelbelix.Tests
         [Fact]
         public void Get_com_ports_lists_the_terminals_port()
         {
-            using var kiosk = StartPortal();
+            using var kiosk = Kiosk.StartPortal();
             Assert.Contains("\"/dev/ttyUSB0\"", kiosk.Ask("\"get_com_ports\""));
         }
     }

@@ -62,6 +62,16 @@ namespace appMelbelix.Tests
             Until(() => (Form = Application.OpenForms.OfType<Form1>().FirstOrDefault()) != null, "the window");
         }
 
+        /// <summary>A plain start, with this config.json when given, until the portal is opened.</summary>
+        public static Kiosk StartPortal(string config = null)
+        {
+            var kiosk = new Kiosk();
+            if (config != null) kiosk.WriteConfig(kiosk.ExeFolder, config);
+            kiosk.Start();
+            kiosk.WaitForOutput("navigate ");
+            return kiosk;
+        }
+
         public string Output { get { lock (writer) return output.ToString(); } }
         public string Log => File.Exists(Form1.logPath) ? File.ReadAllText(Form1.logPath) : "";
 

@@ -8,28 +8,19 @@ namespace appMelbelix.Tests
     {
         private const string Config = "{\"htmlUrl\":\"http://127.0.0.1:8090/portal.aspx\",\"updateUrl\":\"http://127.0.0.1:8091\",\"isLog\":true}";
 
-        private static Kiosk StartPortal()
-        {
-            var kiosk = new Kiosk();
-            kiosk.WriteConfig(kiosk.ExeFolder, Config);
-            kiosk.Start();
-            kiosk.WaitForOutput("navigate ");
-            return kiosk;
-        }
-
         private static string ConfigPath(Kiosk kiosk) => Path.Combine(kiosk.ExeFolder, "config.json");
 
         [Fact]
         public void GetConfig_posts_the_config_file()
         {
-            using var kiosk = StartPortal();
+            using var kiosk = Kiosk.StartPortal(Config);
             Assert.Equal(Config, kiosk.Ask("{\"action\":\"getConfig\"}"));
         }
 
         [Fact]
         public void SetConfig_rewrites_the_config_file_and_refuses_a_message_without_config()
         {
-            using var kiosk = StartPortal();
+            using var kiosk = Kiosk.StartPortal(Config);
             Assert.Equal("{\"status\":\"error\",\"msg\":\"config missing\"}", kiosk.Ask("{\"action\":\"setConfig\"}"));
             Assert.Equal(Config, File.ReadAllText(ConfigPath(kiosk)));
 
@@ -44,7 +35,7 @@ namespace appMelbelix.Tests
         [Fact]
         public void DeleteLog_removes_both_logs()
         {
-            using var kiosk = StartPortal();
+            using var kiosk = Kiosk.StartPortal(Config);
             string helperLog = Path.Combine(Form1.logFolder, "updatehelper.log");
             File.WriteAllText(helperLog, "helper");
             kiosk.WaitForLog("Weboldal betöltve");
@@ -59,7 +50,7 @@ namespace appMelbelix.Tests
         [Fact]
         public void CloseApp_closes_the_window_and_logs_it()
         {
-            using var kiosk = StartPortal();
+            using var kiosk = Kiosk.StartPortal(Config);
             kiosk.Post("{\"action\":\"closeApp\"}");
             Assert.True(kiosk.Exited());
             Assert.Contains("Form1 bezárva. Ok: ", File.ReadAllLines(Form1.logPath).Last());
@@ -72,7 +63,7 @@ namespace appMelbelix.Tests
             using (var pult = Registry.LocalMachine.CreateSubKey(key + @"\Pult")) pult.SetValue("Port", "FILE:");
             try
             {
-                using var kiosk = StartPortal();
+                using var kiosk = Kiosk.StartPortal(Config);
                 Assert.Equal("[\"Konyha\"]", kiosk.Ask("\"get_printers\""));
             }
             finally
@@ -84,7 +75,7 @@ namespace appMelbelix.Tests
         [Fact]
         public void PrintHtml_prints_the_wrapped_receipt_on_the_given_printer()
         {
-            using var kiosk = StartPortal();
+            using var kiosk = Kiosk.StartPortal(Config);
             kiosk.Post("{\"action\":\"printHtml\",\"html\":\"<b>Gulyás 2x</b>\",\"printer\":\"Konyha\",\"orientation\":\"landscape\",\"marginLeft\":127,\"marginRight\":\"254\"}");
 
             string output = kiosk.WaitForOutput("</html>");
@@ -99,7 +90,7 @@ namespace appMelbelix.Tests
         [Fact]
         public void A_message_from_another_origin_is_refused()
         {
-            using var kiosk = StartPortal();
+            using var kiosk = Kiosk.StartPortal(Config);
             var page = (WebView2)kiosk.Form.Controls["webView21"];
             kiosk.Form.Invoke(new Action(() => page.CoreWebView2.Navigate("http://127.0.0.1:8093/idegen.html")));
 
