@@ -1,5 +1,5 @@
-// Test helper: starts the program through its own entry point (Program.Main → Form1) on a UI
-// thread of its own, with its folder under a temporary XDG_DATA_HOME; the page's messages go
+// Test helper: starts the program through its own entry point (Program.Main → Form1) on the
+// tests' UI thread, with its folder under a temporary XDG_DATA_HOME; the page's messages go
 // in on standard input and what the program writes to standard output is collected.
 using System.Collections.Concurrent;
 using System.Text;
@@ -23,15 +23,13 @@ namespace appMelbelix.Tests
         // One UI thread runs every start in turn: Mono's WinForms keeps its synchronization
         // context on the first thread that ran a window, as a program has only one.
         private static readonly BlockingCollection<Action> uiWork = new BlockingCollection<Action>();
-        private static readonly Thread ui = StartUiThread();
 
-        private static Thread StartUiThread()
+        static Kiosk()
         {
-            var thread = new Thread(() => { foreach (Action work in uiWork.GetConsumingEnumerable()) work(); });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
-            return thread;
+            var ui = new Thread(() => { foreach (Action work in uiWork.GetConsumingEnumerable()) work(); });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
         }
 
         /// <summary>Folder of a plain (not MSIX) start, where config.json is looked for.</summary>

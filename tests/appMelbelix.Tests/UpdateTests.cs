@@ -13,7 +13,7 @@ namespace appMelbelix.Tests
         private readonly HttpListener server = new HttpListener();
         private readonly List<string> asked = new List<string>();
         private readonly string updateUrl;
-        private readonly Kiosk kiosk = new Kiosk();
+        private Kiosk kiosk = new Kiosk();
         private string serverVersion = "1.0.1.0";
 
         public UpdateTests()
@@ -85,12 +85,10 @@ namespace appMelbelix.Tests
             kiosk.Dispose();
 
             serverVersion = "1.0.0.0";
-            using var again = new Kiosk();
-            again.WriteConfig(Path.Combine(again.DataHome, "Packages", "appMelbelix.Teszt", "LocalState"),
-                "{\"htmlUrl\":\"http://127.0.0.1:8090/portal.aspx\",\"updateUrl\":\"" + updateUrl + "\"}");
-            again.Start();
-            again.WaitForOutput("navigate http://127.0.0.1:8090/portal.aspx");
-            Assert.Contains("Nincs új frissítés", again.Log);
+            kiosk = new Kiosk();
+            Start();
+            kiosk.WaitForOutput("navigate http://127.0.0.1:8090/portal.aspx");
+            Assert.Contains("Nincs új frissítés", kiosk.Log);
         }
 
         [Fact]
