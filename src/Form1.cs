@@ -58,7 +58,7 @@ namespace appMelbelix
         /// </summary>
         public static class AppBrivenoTokenHelper
         {
-            private const string SharedSecret = "YOUR_SHARED_SECRET"; // 🔒 A kliensben egyezzen!
+            private static string SharedSecret => Environment.GetEnvironmentVariable("APPMELBELIX_SHARED_SECRET") ?? "YOUR_SHARED_SECRET"; // 🔒 A kliensben egyezzen! A valódi titkot a beállítás adja, nem az exe
 
             public static void GenerateSignedToken(out string token, out string signature)
             {

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Reflection;
 using System.Text;
 
 namespace appMelbelix.Tests
@@ -10,6 +9,7 @@ namespace appMelbelix.Tests
         public void Start_opens_the_portal_with_a_signed_token()
         {
             using var kiosk = new Kiosk();
+            Environment.SetEnvironmentVariable("APPMELBELIX_SHARED_SECRET", "teszt-titok");
             kiosk.WriteConfig(kiosk.ExeFolder, "{\"htmlUrl\":\"http://127.0.0.1:8090/portal.aspx\",\"isLog\":true}");
             kiosk.Start();
 
@@ -20,9 +20,7 @@ namespace appMelbelix.Tests
                 .ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]));
             byte[] payload = Convert.FromBase64String(query["appToken"]);
             Assert.StartsWith("appId=appMelbelix;ts=", Encoding.UTF8.GetString(payload));
-            string secret = (string)typeof(Form1.AppBrivenoTokenHelper)
-                .GetField("SharedSecret", BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
-            using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret));
+            using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes("teszt-titok"));
             Assert.Equal(Convert.ToBase64String(hmac.ComputeHash(payload)), query["sig"]);
 
             string log = kiosk.WaitForLog("Weboldal betöltve");
