@@ -194,6 +194,7 @@ namespace appMelbelix
                                 LogHelper.Write("Felhasználó jóváhagyta a frissítést", cfg.isLog);
                                 InstallUpdate(cfg);
                                 Application.Exit();
+                                return;
                             }
 
                             if (result == DialogResult.No)
@@ -393,7 +394,7 @@ namespace appMelbelix
                         }
                         catch (Exception ex)
                         {
-                            webView21.CoreWebView2.PostWebMessageAsString("{\"status\":\"error\",\"msg\":\"" + ex.Message + "\"}");
+                            webView21.CoreWebView2.PostWebMessageAsString("{\"status\":\"error\",\"msg\":" + JsonSerializer.Serialize(ex.Message) + "}");
                         }
                     }
 
@@ -1003,7 +1004,7 @@ namespace appMelbelix
                     }
                     return false; // lemondunk erről a napról
                 }
-                return true;
+                return (now - lastTime).TotalDays >= cfg.updateNap; // letelt az updateNap?
             }
 
             // ugyanarról a napról van szó
@@ -1071,8 +1072,8 @@ namespace appMelbelix
                         return;
                     }
                     else {
-                        count = lastCount + 1;
-                        File.WriteAllLines(counterFile, new string[] { last.ToString("yyyy-MM-dd"), count.ToString() });
+                        count = last.Date == now ? lastCount + 1 : 1;
+                        File.WriteAllLines(counterFile, new string[] { now.ToString("yyyy-MM-dd"), count.ToString() });
                         return;
 
 
