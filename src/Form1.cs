@@ -429,12 +429,12 @@ namespace appMelbelix
             }
 
 
-            this.BeginInvoke(new Action(() =>
+            this.BeginInvoke(new Action(async () =>
             {
                 try
                 {
                     ComMessage msg = JsonSerializer.Deserialize<ComMessage>(msgString);
-                    var reply = SendPtgPaymentRaw(msg);
+                    var reply = await Task.Run(() => SendPtgPaymentRaw(msg)); // a soros port várakozása nem fagyasztja az ablakot
                     string replyChecksum = BitConverter.ToString(reply);
 
                     // ⬇️ Fire&Forget → nem fog kivételt dobni, ha nincs await

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text;
 
 namespace appMelbelix.Tests
@@ -27,6 +28,20 @@ namespace appMelbelix.Tests
                 byte[] received = File.ReadAllBytes(TerminalLog).Skip((int)before).ToArray();
                 Assert.Equal(sent.Concat(Encoding.ASCII.GetBytes(bytes)).ToArray(), received);
             }
+        }
+
+        [Fact]
+        public void A_slow_terminal_leaves_the_window_answering()
+        {
+            using var kiosk = Kiosk.StartPortal();
+            string port = Path.Combine(kiosk.DataHome, "lassu");
+            // a terminal that answers after 2 s with the 5 bytes it received
+            using var terminal = Process.Start(new ProcessStartInfo("socat", "PTY,link=" + port + ",rawer \"SYSTEM:sleep 2; head -c 5\"") { UseShellExecute = false });
+            Kiosk.Until(() => File.Exists(port), "the slow terminal");
+
+            kiosk.Post(Payment(port, "1500", "CR"));
+            Assert.Contains("\"/dev/ttyUSB0\"", kiosk.Ask("\"get_com_ports\""));
+            kiosk.WaitForOutput("post 31-35-30-30-0D");
         }
 
         [Fact]
