@@ -461,11 +461,14 @@ namespace appMelbelix
             return Uri.Compare(src, portal, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
         }
 
+        private readonly SemaphoreSlim printLock = new SemaphoreSlim(1, 1);
+
         /// <summary>
         /// Bizonylat nyomtatás
         /// </summary>
         private async Task PrintHtmlWithoutNavigation(string html, string printerName, string orientation, int marginLeft, int marginRight)
         {
+            await printLock.WaitAsync(); // egyszerre egy bizonylat: a következő navigáció megvárja az előző nyomtatását
 
             if (printView == null)
             {
@@ -498,21 +501,24 @@ namespace appMelbelix
             navigationHandler = async (s, args) =>
             {
                 printView.CoreWebView2.NavigationCompleted -= navigationHandler;
+                try
+                {
+                    await Task.Delay(200);
 
-                await Task.Delay(200);
+                    var printSettings = printView.CoreWebView2.Environment.CreatePrintSettings();
+                    printSettings.PrinterName = string.IsNullOrWhiteSpace(printerName) ? null : printerName;
+                    printSettings.Orientation = orientation?.ToLower() == "landscape"
+                        ? CoreWebView2PrintOrientation.Landscape
+                        : CoreWebView2PrintOrientation.Portrait;
 
-                var printSettings = printView.CoreWebView2.Environment.CreatePrintSettings();
-                printSettings.PrinterName = string.IsNullOrWhiteSpace(printerName) ? null : printerName;
-                printSettings.Orientation = orientation?.ToLower() == "landscape"
-                    ? CoreWebView2PrintOrientation.Landscape
-                    : CoreWebView2PrintOrientation.Portrait;
+                    printSettings.MarginTop = 0;
+                    printSettings.MarginBottom = 0;
+                    printSettings.MarginLeft = marginLeft / 25.4;
+                    printSettings.MarginRight = marginRight / 25.4;
 
-                printSettings.MarginTop = 0;
-                printSettings.MarginBottom = 0;
-                printSettings.MarginLeft = marginLeft / 25.4;
-                printSettings.MarginRight = marginRight / 25.4;
-
-                await printView.CoreWebView2.PrintAsync(printSettings);
+                    await printView.CoreWebView2.PrintAsync(printSettings);
+                }
+                finally { printLock.Release(); }
             };
             printView.CoreWebView2.NavigationCompleted += navigationHandler;
 

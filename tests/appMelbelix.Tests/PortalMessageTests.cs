@@ -73,18 +73,19 @@ namespace appMelbelix.Tests
         }
 
         [Fact]
-        public void PrintHtml_prints_the_wrapped_receipt_on_the_given_printer()
+        public void PrintHtml_prints_the_wrapped_receipt_on_the_given_printer_each_receipt_once()
         {
             using var kiosk = Kiosk.StartPortal(Config);
             kiosk.Post("{\"action\":\"printHtml\",\"html\":\"<b>Gulyás 2x</b>\",\"printer\":\"Konyha\",\"orientation\":\"landscape\",\"marginLeft\":127,\"marginRight\":\"254\"}");
+            kiosk.Post("{\"action\":\"printHtml\",\"html\":\"<i>Pult blokk</i>\",\"printer\":\"Pult\"}");
 
-            string output = kiosk.WaitForOutput("</html>");
+            string output = kiosk.WaitForOutput("print printer=Pult");
             string wrapped = Encoding.UTF8.GetString(Convert.FromBase64String(
                 output.Split('\n').First(l => l.StartsWith("navigate data:text/html;charset=utf-8;base64,")).Split(',')[1].Trim()));
             Assert.Contains("<body>", wrapped);
             Assert.Contains("<b>Gulyás 2x</b>", wrapped);
-            Assert.Contains("print printer=Konyha orientation=Landscape marginTop=0 marginBottom=0 marginLeft=5 marginRight=10", output);
-            Assert.Contains(wrapped.Trim(), output);
+            Assert.Contains("print printer=Konyha orientation=Landscape marginTop=0 marginBottom=0 marginLeft=5 marginRight=10\n" + wrapped, output);
+            Assert.Contains("<i>Pult blokk</i>", output.Substring(output.IndexOf("print printer=Pult")));
         }
 
         [Fact]
