@@ -71,7 +71,17 @@ namespace appMelbelix.Tests
         }
 
         public string Output { get { lock (writer) return output.ToString(); } }
-        public string Log => File.Exists(Form1.logPath) ? File.ReadAllText(Form1.logPath) : "";
+        /// <summary>The program's log, read without barring its appends: a write that Mono finds
+        /// barred is a sharing violation, which LogHelper drops.</summary>
+        public string Log
+        {
+            get
+            {
+                if (!File.Exists(Form1.logPath)) return "";
+                using var reader = new StreamReader(new FileStream(Form1.logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+                return reader.ReadToEnd();
+            }
+        }
 
         /// <summary>A message the page posts, in JSON.</summary>
         public void Post(string json) => page.Lines.Add(json);
@@ -98,12 +108,13 @@ namespace appMelbelix.Tests
             return Log;
         }
 
-        /// <summary>Presses a button of the open message box, as a user would.</summary>
+        /// <summary>Presses a button of the open message box, as a user would, once the box is shown
+        /// (PerformClick passes over a button that can't be selected yet).</summary>
         public void Press(string buttonText)
         {
             Button button = null;
             Until(() => (button = Application.OpenForms.OfType<Form>().Where(f => !(f is Form1))
-                .SelectMany(f => f.Controls.OfType<Button>()).FirstOrDefault(b => b.Text == buttonText)) != null,
+                .SelectMany(f => f.Controls.OfType<Button>()).FirstOrDefault(b => b.Text == buttonText && b.CanSelect)) != null,
                 "message box button " + buttonText);
             button.Invoke(new Action(button.PerformClick));
         }
