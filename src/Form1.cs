@@ -424,7 +424,7 @@ namespace appMelbelix
 
             if (msgString == "get_printers")
             {
-                SendPrintersToWebF();
+                SendPrintersToWeb();
                 return;
             }
 
@@ -728,7 +728,7 @@ namespace appMelbelix
         /// <summary>
         /// elérhető nyomtatók visszaküldése 
         /// </summary>
-        private void SendPrintersToWebF()
+        private void SendPrintersToWeb()
         {
             List<string> allowedPrinters = new List<string>();
 
