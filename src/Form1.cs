@@ -435,11 +435,11 @@ namespace appMelbelix
                 {
                     ComMessage msg = JsonSerializer.Deserialize<ComMessage>(msgString);
                     var reply = await Task.Run(() => SendPtgPaymentRaw(msg)); // a soros port várakozása nem fagyasztja az ablakot
-                    string replyChecksum = BitConverter.ToString(reply);
+                    string replyHex = BitConverter.ToString(reply);
 
                     // ⬇️ Fire&Forget → nem fog kivételt dobni, ha nincs await
-                    webView21.CoreWebView2.PostWebMessageAsString(replyChecksum);
-                    webView21.ExecuteScriptAsync("window.external.notify('PTGVALASZ|" + replyChecksum + "')");
+                    webView21.CoreWebView2.PostWebMessageAsString(replyHex);
+                    webView21.ExecuteScriptAsync("window.external.notify('PTGVALASZ|" + replyHex + "')");
                 }
                 catch (Exception ex)
                 {
