@@ -588,9 +588,9 @@ namespace appMelbelix
         {
             try
             {
-                using (var Ping = new System.Net.NetworkInformation.Ping())
+                using (var ping = new System.Net.NetworkInformation.Ping())
                 {
-                    var result = Ping.Send(Environment.GetEnvironmentVariable("APPMELBELIX_PING_HOST") ?? "8.8.8.8", 1500);
+                    var result = ping.Send(Environment.GetEnvironmentVariable("APPMELBELIX_PING_HOST") ?? "8.8.8.8", 1500);
                     return result.Status == System.Net.NetworkInformation.IPStatus.Success;
                 }
             }
