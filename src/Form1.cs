@@ -495,7 +495,7 @@ namespace appMelbelix
                                     </body>
                                     </html>";
 
-            string base64 = "data:text/html;charset=utf-8;base64," + Convert.ToBase64String(Encoding.UTF8.GetBytes(completeHtml));
+            string dataUrl = "data:text/html;charset=utf-8;base64," + Convert.ToBase64String(Encoding.UTF8.GetBytes(completeHtml));
 
             EventHandler<CoreWebView2NavigationCompletedEventArgs> navigationHandler = null;
             navigationHandler = async (s, args) =>
@@ -522,7 +522,7 @@ namespace appMelbelix
             };
             printView.CoreWebView2.NavigationCompleted += navigationHandler;
 
-            printView.CoreWebView2.Navigate(base64);
+            printView.CoreWebView2.Navigate(dataUrl);
         }
 
 
@@ -648,8 +648,8 @@ namespace appMelbelix
                 }
                 else
                 {
-                    string jsonStream = File.ReadAllText(configPath); // BOM nélkül olvas
-                    cfg = JsonSerializer.Deserialize<AppConfig>(jsonStream);
+                    string jsonText = File.ReadAllText(configPath); // BOM nélkül olvas
+                    cfg = JsonSerializer.Deserialize<AppConfig>(jsonText);
 
                     // Ha valamelyik érték hiányzik az érvényes JSON-ból, default kerül be
                     if (string.IsNullOrWhiteSpace(cfg.htmlUrl))
@@ -658,7 +658,7 @@ namespace appMelbelix
                     if (string.IsNullOrWhiteSpace(cfg.updateUrl))
                         cfg.updateUrl = defaultUpdateUrl;
 
-                    if (!jsonStream.Contains("isLog"))
+                    if (!jsonText.Contains("isLog"))
                         cfg.isLog = defaultLog;
                 }
 
