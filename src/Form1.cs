@@ -67,9 +67,8 @@ namespace appMelbelix
 
                 // Tokenbe becsomagoljuk a session infót
                 string payload = $"appId={appId};ts={ts}";
-                string secret = SharedSecret;
 
-                var keyBytes = Encoding.UTF8.GetBytes(secret);
+                var keyBytes = Encoding.UTF8.GetBytes(SharedSecret);
                 var payloadBytes = Encoding.UTF8.GetBytes(payload);
 
                 using var hmac = new System.Security.Cryptography.HMACSHA256(keyBytes);
