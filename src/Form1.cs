@@ -800,7 +800,7 @@ namespace appMelbelix
             try
             {
                 string versionInfoUrl = cfg.updateUrl + "/version.txt";
-                Version local = GetLocalVersion2();
+                Version local = GetLocalVersionOrDefault();
 
                 using (HttpClient http = new HttpClient())
                 {
@@ -1094,7 +1094,7 @@ namespace appMelbelix
         /// MSIX telepítő Package infó olvasása, hogy frissítésnél 
         /// meg tudjuk mondani, hogy volt-e változás
         /// </summary>  
-        private static Version GetLocalVersion2()
+        private static Version GetLocalVersionOrDefault()
         {
             // Ha MSIX fut → packageVersion alapján
             try
