@@ -227,7 +227,7 @@ namespace appMelbelix
             printView.Height = 0;
             Controls.Add(printView);
 
-            // Arbitrary CoreWebView2 inicializálása
+            // A nyomtatási nézet CoreWebView2 inicializálása
             await printView.EnsureCoreWebView2Async();
 
 
